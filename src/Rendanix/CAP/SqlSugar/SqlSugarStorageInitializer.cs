@@ -1,0 +1,98 @@
+using System.Data.SqlTypes;
+using Rendanix.DataAccess.SqlSugar;
+using Rendanix.DataAccess.SqlSugar.Configuration;
+using DotNetCore.CAP;
+using DotNetCore.CAP.Persistence;
+using Furion;
+using SqlSugar;
+
+namespace Rendanix.CAP.SqlSugar;
+
+/// <summary>
+/// CAP存储实现
+/// </summary>
+public class SqlSugarStorageInitializer : IStorageInitializer
+{
+    /// <summary>
+    /// 构造
+    /// </summary>
+    public SqlSugarStorageInitializer()
+    {
+    }
+
+    /// <summary>
+    /// 获取CAP锁定表名称
+    /// </summary>
+    /// <returns></returns>
+    public string GetLockTableName() => "cap.Lock";
+
+    /// <summary>
+    /// 获取CAP发布消息表名称
+    /// </summary>
+    /// <returns></returns>
+    public string GetPublishedTableName() => "cap.Published";
+
+    /// <summary>
+    /// 获取CAP接收消息表名称
+    /// </summary>
+    /// <returns></returns>
+    public string GetReceivedTableName() => "cap.Received";
+
+    /// <summary>
+    /// 初始化
+    /// </summary>
+    /// <param name="cancellationToken"></param>
+    /// <returns></returns>
+    public Task InitializeAsync(CancellationToken cancellationToken = default)
+    {
+        // Runs once for every configured connection, so each database gets its own lock and
+        // message tables.
+        SqlSugarContext.DbConnectionOptions.ConnectionConfigs.ForEach(x =>
+            InitDatabase(SqlSugarContext.Tenant as SqlSugarScope, x));
+        // All work is synchronous; the returned task is already complete.
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Assumes SqlSugarContext.Tenant is a SqlSugarScope; if it is not, db is null and
+    /// GetConnectionScope throws.
+    /// </summary>
+    private void InitDatabase(SqlSugarScope db, DbConnectionConfig config)
+    {
+        var db2 = db.GetConnectionScope(config.ConfigId);
+        var types = new List<Type>
+        {
+            typeof(CapLock),
+            typeof(CapPublished),
+            typeof(CapReceived),
+        };
+
+        // Creates missing tables and adds missing columns from the entity attributes.
+        db2.CodeFirst.InitTables(types.ToArray());
+        
+        // The retry processors lock on these keys; a row must exist for each before any instance
+        // can take it.
+        var lockers = new List<CapLock>()
+        {
+            new()
+            {
+                // The "_v1" suffix matches the default EFOptions.Version; a different version
+                // would need keys with that suffix.
+                Key = "publish_retry_v1", 
+                Instance = "",
+                LastLockTime = SqlDateTime.MinValue.Value
+            },
+            new()
+            {
+                Key = "received_retry_v1", 
+                Instance = "",
+                LastLockTime = SqlDateTime.MinValue.Value
+            },
+        };
+
+        // Storageable splits the lockers by primary key, so only keys not yet stored reach
+        // AsInsertable and restarts never duplicate rows.
+        var result2 = db2.StorageableByObject(lockers).ToStorage();
+        result2.AsInsertable.ExecuteCommand(); //不存在插入
+    }
+}
