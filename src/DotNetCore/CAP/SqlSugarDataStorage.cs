@@ -60,8 +60,8 @@ public class SqlSugarDataStorage : IDataStorage
 
     /// <summary>
     /// Release matches on both key and instance, so an instance that no longer holds the lock
-    /// changes nothing. LastLockTime is set to now, so with a 30 s ttl and a release at 12:00:00,
-    /// another instance can acquire only after 12:00:30.
+    /// changes nothing. LastLockTime goes back to the seeded minimum, so any instance can acquire
+    /// at once.
     /// </summary>
     public async Task ReleaseLockAsync(string key, string instance, CancellationToken token = default)
     {
@@ -71,7 +71,7 @@ public class SqlSugarDataStorage : IDataStorage
             {
                 Key = x.Key,
                 Instance = "",
-                LastLockTime = DateTime.Now
+                LastLockTime = System.Data.SqlTypes.SqlDateTime.MinValue.Value
             }, y => y.Key == key && y.Instance == instance, false, token)
             .ConfigureAwait(false);
     }
@@ -279,7 +279,7 @@ public class SqlSugarDataStorage : IDataStorage
             var repository = scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapPublished>>();
             // The token is set on the Ado context because the delete call below does not take one.
             repository.Context.Ado.CancellationToken = token;
-            await repository.AsDeleteable().Where(x => x.ExpiresAt < timeout && statusNames.Contains(x.StatusName))
+            result += await repository.AsDeleteable().Where(x => x.ExpiresAt < timeout && statusNames.Contains(x.StatusName))
                 .PageSize(batchCount).ExecuteCommandAsync().ConfigureAwait(false);
         }
 
@@ -288,7 +288,7 @@ public class SqlSugarDataStorage : IDataStorage
             using var scope = _factory.CreateScope();
             var repository = scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapReceived>>();
             repository.Context.Ado.CancellationToken = token;
-            await repository.AsDeleteable().Where(x => x.ExpiresAt < timeout && statusNames.Contains(x.StatusName))
+            result += await repository.AsDeleteable().Where(x => x.ExpiresAt < timeout && statusNames.Contains(x.StatusName))
                 .PageSize(batchCount).ExecuteCommandAsync().ConfigureAwait(false);
         }
 
@@ -414,6 +414,20 @@ public class SqlSugarDataStorage : IDataStorage
         await scheduleTask(trans, messageList);
 
         await trans.CommitAsync(token);
+    }
+
+    public async Task<int> DeletePublishedMessageAsync(long id)
+    {
+        using var scope = _factory.CreateScope();
+        var repository = scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapPublished>>();
+        return await repository.AsDeleteable().Where(x => x.Id == id).ExecuteCommandAsync().ConfigureAwait(false);
+    }
+
+    public async Task<int> DeleteReceivedMessageAsync(long id)
+    {
+        using var scope = _factory.CreateScope();
+        var repository = scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapReceived>>();
+        return await repository.AsDeleteable().Where(x => x.Id == id).ExecuteCommandAsync().ConfigureAwait(false);
     }
 
     public IMonitoringApi GetMonitoringApi()
