@@ -26,9 +26,9 @@ builder.Services.AddCap(x =>
 builder.Services.AddSingleton<Subscriber>();
 
 using var host = builder.Build();
+// Started here, CAP has made its tables and bound its consumers before anything is published.
+await host.Services.GetRequiredService<IBootstrapper>().BootstrapAsync();
 await host.StartAsync();
-var bootstrapper = host.Services.GetRequiredService<IBootstrapper>();
-while (!bootstrapper.IsStarted) await Task.Delay(50);
 
 var publisher = host.Services.GetRequiredService<ICapPublisher>();
 foreach (var text in args) await publisher.PublishAsync("example.text", text);
