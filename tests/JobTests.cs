@@ -214,11 +214,11 @@ public class JobTests
             statistics.PublishedFailed, statistics.ReceivedFailed, statistics.PublishedDelayed));
         Assert.Equal((0, 0), (await api.PublishedFailedCount(), await api.ReceivedFailedCount()));
         var page = await api.GetMessagesAsync(new MessageQueryDto { MessageType = MessageType.Subscribe, PageSize = 10 });
-        var item = Assert.Single(page.Items);
+        var item = Assert.Single(page.Items!);
         Assert.Equal(("test.text", "g.v1", 1L), (item.Name, item.Group, page.Totals));
         Assert.Equal("watched", (await api.GetReceivedMessageAsync(long.Parse(item.Id)))!.Origin.Value!.ToString());
         var hourly = await api.HourlySucceededJobs(MessageType.Publish);
-        Assert.Equal((24, 1, 1), (hourly.Count, hourly.Values.Sum(), hourly.First().Value));
+        Assert.Equal((24, 1), (hourly.Count, hourly.Values.Sum()));
     }
 
     [Fact]

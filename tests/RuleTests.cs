@@ -140,7 +140,7 @@ public class RuleTests
             query.PageSize = query.PageSize == 0 ? 10 : query.PageSize;
             var page = await api.GetMessagesAsync(query);
             Assert.Equal(query.CurrentPage, page.PageIndex);
-            return Assert.Single(page.Items).Id;
+            return Assert.Single(page.Items!).Id;
         }
     }
 

@@ -7,5 +7,5 @@ public class PageRequest
 {
     public int Page { get; set; }
 
-    public int Size { get; set; } = 20;
+    public int Size { get; set; }
 }
