@@ -1,5 +1,4 @@
 // Runs the SqlSugar storage in CAP: publishes each argument, receives it, then shows what was stored.
-using System.Collections.Concurrent;
 using DotNetCore.CAP;
 using DotNetCore.CAP.Messages;
 using DotNetCore.CAP.Monitoring;
