@@ -5,6 +5,7 @@ using DotNetCore.CAP.Monitoring;
 using DotNetCore.CAP.Persistence;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Options;
 using Rendanix.CAP.SqlSugar;
 using Rendanix.DataAccess.SqlSugar;
 using Rendanix.DataAccess.SqlSugar.Configuration;
@@ -149,7 +150,7 @@ public class RuleTests
     {
         var services = new ServiceCollection().AddSqlSugar(new DbConnectionConfig { ConfigId = "plain" })
             .BuildServiceProvider();
-        await new SqlSugarStorageInitializer().InitializeAsync(default);
+        await new SqlSugarStorageInitializer(Options.Create(new CapOptions())).InitializeAsync(default);
 
         await JobTests.Request(null!, "written", commit: false, root: services);
         using var scope = services.CreateScope();

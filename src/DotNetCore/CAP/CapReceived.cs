@@ -12,7 +12,7 @@ namespace DotNetCore.CAP;
 /// </summary>
 [Serializable]
 [SugarTable(TableDescription = "接收消息表", TableName = nameof(CapReceived))]
-[Table(nameof(CapReceived))]
+[Table(nameof(CapReceived), Schema = EFOptions.DefaultSchema)]
 [Rendanix.Model.SysTable]
 [SugarIndex("IX_{table}_Version_ExpiresAt_StatusName", nameof(Version), OrderByType.Asc,
     nameof(ExpiresAt), OrderByType.Asc, nameof(StatusName), OrderByType.Asc, false)]

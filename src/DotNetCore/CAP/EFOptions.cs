@@ -14,7 +14,7 @@ public class EFOptions
     public string TableNamePrefix { get; set; } = DefaultSchema;
 
     /// <summary>
-    /// Messages are tagged with this version, and the lock keys carry the default "v1".
+    /// Messages are tagged with this version; UseSqlSugar sets it to CapOptions.Version.
     /// </summary>
     internal string Version { get; set; } = "v1";
 }

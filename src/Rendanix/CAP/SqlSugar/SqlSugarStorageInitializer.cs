@@ -4,6 +4,7 @@ using Rendanix.DataAccess.SqlSugar.Configuration;
 using DotNetCore.CAP;
 using DotNetCore.CAP.Persistence;
 using Furion;
+using Microsoft.Extensions.Options;
 using SqlSugar;
 
 namespace Rendanix.CAP.SqlSugar;
@@ -13,11 +14,14 @@ namespace Rendanix.CAP.SqlSugar;
 /// </summary>
 public class SqlSugarStorageInitializer : IStorageInitializer
 {
+    private readonly IOptions<CapOptions> _capOptions;
+
     /// <summary>
     /// 构造
     /// </summary>
-    public SqlSugarStorageInitializer()
+    public SqlSugarStorageInitializer(IOptions<CapOptions> capOptions)
     {
+        _capOptions = capOptions;
     }
 
     /// <summary>
@@ -76,15 +80,14 @@ public class SqlSugarStorageInitializer : IStorageInitializer
         {
             new()
             {
-                // The "_v1" suffix matches the default EFOptions.Version; a different version
-                // would need keys with that suffix.
-                Key = "publish_retry_v1", 
+                // The retry processors suffix the key with the CAP version.
+                Key = $"publish_retry_{_capOptions.Value.Version}", 
                 Instance = "",
                 LastLockTime = SqlDateTime.MinValue.Value
             },
             new()
             {
-                Key = "received_retry_v1", 
+                Key = $"received_retry_{_capOptions.Value.Version}", 
                 Instance = "",
                 LastLockTime = SqlDateTime.MinValue.Value
             },
