@@ -19,8 +19,8 @@ namespace DotNetCore.CAP;
 public class SqlSugarDataStorage : IDataStorage
 {
     /// <summary>
-    /// Comments may be wrong here: going by the code, this type persists CAP published and received
-    /// messages and the shared lock rows through scoped SqlSugar repositories.
+    /// This type persists CAP published and received messages and the shared lock rows through
+    /// scoped SqlSugar repositories.
     /// </summary>
     private readonly IOptions<CapOptions> _capOptions;
     private readonly IServiceScopeFactory _factory;
@@ -393,12 +393,12 @@ public class SqlSugarDataStorage : IDataStorage
 
         // Union compares the anonymous rows by all of their fields, and DistinctBy then keeps one
         // row per Id.
-        var RepeatedMessages = (delayMessages.HasVal() && queueMessages.HasVal()) ? delayMessages.Union(queueMessages).DistinctBy(x => x.Id) : (delayMessages.HasVal() ? delayMessages : queueMessages);
+        var repeatedMessages = (delayMessages.HasVal() && queueMessages.HasVal()) ? delayMessages.Union(queueMessages).DistinctBy(x => x.Id) : (delayMessages.HasVal() ? delayMessages : queueMessages);
 
         var messageList = new List<MediumMessage>();
-        if (RepeatedMessages.HasVal())
+        if (repeatedMessages.HasVal())
         {
-            foreach (var message in RepeatedMessages)
+            foreach (var message in repeatedMessages)
             {
                 messageList.Add(new MediumMessage
                 {
