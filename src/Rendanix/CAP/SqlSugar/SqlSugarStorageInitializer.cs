@@ -63,7 +63,7 @@ public class SqlSugarStorageInitializer : IStorageInitializer
     /// </summary>
     private void InitDatabase(SqlSugarScope db, DbConnectionConfig config)
     {
-        var db2 = db.GetConnectionScope(config.ConfigId);
+        var connectionScope = db.GetConnectionScope(config.ConfigId);
         var types = new List<Type>
         {
             typeof(CapLock),
@@ -72,7 +72,7 @@ public class SqlSugarStorageInitializer : IStorageInitializer
         };
 
         // Creates missing tables and adds missing columns from the entity attributes.
-        db2.CodeFirst.InitTables(types.ToArray());
+        connectionScope.CodeFirst.InitTables(types.ToArray());
         
         // The retry processors lock on these keys; a row must exist for each before any instance
         // can take it.
@@ -95,7 +95,6 @@ public class SqlSugarStorageInitializer : IStorageInitializer
 
         // Storageable splits the lockers by primary key, so only keys not yet stored reach
         // AsInsertable and restarts never duplicate rows.
-        var result2 = db2.StorageableByObject(lockers).ToStorage();
-        result2.AsInsertable.ExecuteCommand(); //不存在插入
+        connectionScope.StorageableByObject(lockers).ToStorage().AsInsertable.ExecuteCommand(); //不存在插入
     }
 }
