@@ -37,13 +37,13 @@ public sealed class SqlSugarUnitOfWork : IUnitOfWork
             : _provider;
 
         var dispatcher = service.GetService<IDispatcher>();
-        var publish = service.GetService<ICapPublisher>();
+        var publisher = service.GetService<ICapPublisher>();
 
         _transaction = new SqlTransaction(service);
         
         // Without a dispatcher or publisher no transaction is begun, and later commit or rollback
         // go straight to the unbegun SqlTransaction.
-        if (_transaction != null && dispatcher != null && publish != null)
+        if (_transaction != null && dispatcher != null && publisher != null)
         {
             _transaction.BeginTransaction();
             // Publishing now only buffers messages; the CAP transaction flushes them to the
@@ -51,7 +51,7 @@ public sealed class SqlSugarUnitOfWork : IUnitOfWork
             _capTransaction = new SqlSugarTransaction(dispatcher, _transaction);
             // Every message published through this publisher for the rest of the scope joins this
             // transaction.
-            publish.Transaction = _capTransaction;
+            publisher.Transaction = _capTransaction;
         }
     }
 
